@@ -235,7 +235,7 @@ namespace RCONPlugin
                     try
                     {
                         log.Debug("Source RCON ReadSocket waiting for packet...");
-                        await stream.ReadAsync(packetLen, 0, 4, startupToken);
+                        await stream.ReadExactlyAsync(packetLen, 0, 4, startupToken);
                     }
                     catch (ObjectDisposedException)
                     {
@@ -265,7 +265,7 @@ namespace RCONPlugin
                             try
                             {
                                 log.Debug("Source RCON reading data from packet...");
-                                await stream.ReadAsync(data, 0, len, startupToken);
+                                await stream.ReadExactlyAsync(data, 0, len, startupToken);
                             }
                             catch
                             {

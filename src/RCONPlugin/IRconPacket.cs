@@ -1,0 +1,7 @@
+namespace RCONPlugin
+{
+    public interface IRconPacket
+    {
+        string Body { get; }
+    }
+}
