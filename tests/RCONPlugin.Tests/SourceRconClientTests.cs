@@ -26,8 +26,8 @@ namespace RCONPlugin.Tests
 
         public void Dispose()
         {
-            server.Stop();
             client.Disconnect();
+            server.Stop();
         }
 
         private Task Connect(string password = "secret", CancellationToken token = default)
@@ -55,6 +55,7 @@ namespace RCONPlugin.Tests
 
             Assert.True(client.Connected);
             Assert.True(client.StartupCheck);
+            await WaitUntil(() => authReply != null);
             Assert.Equal(0, authReply!.ID);
         }
 
