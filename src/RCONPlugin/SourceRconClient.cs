@@ -116,6 +116,12 @@ namespace RCONPlugin
                     return;
                 }
 
+                if (!login)
+                {
+                    client?.Close();
+                    return;
+                }
+
                 log.Debug("Source RCON logged in successfully");
 
                 StartupCheck = true;
@@ -128,6 +134,10 @@ namespace RCONPlugin
             catch (OperationCanceledException)
             {
                 log.Debug("Source RCON connection cancelled");
+            }
+            catch (ArgumentException e)
+            {
+                log.Error($"Source RCON failed to connect: {e.Message}");
             }
             catch (Exception e)
             {
@@ -152,7 +162,7 @@ namespace RCONPlugin
 
                 Disconnecting = true;
 
-                internalTokenSource!.Cancel();
+                internalTokenSource?.Cancel();
                 
                 Thread.Sleep(1000);
                 
@@ -480,10 +490,12 @@ namespace RCONPlugin
 
                 log.Info("Here8");
 
-                return await tcs.Task;
+                return await tcs.Task.WaitAsync(internalToken);
             }
             catch (OperationCanceledException)
             {
+                PacketQueue!.TryRemove(data.ID, out EventHandler<SourceRconPacket>? queued);
+                DataReceived -= queued;
                 log.Debug("Source RCON SendMessage cancelled");
                 return null;
             }
@@ -521,7 +533,7 @@ namespace RCONPlugin
 
                 EventHandler<SourceRconPacket> handler = (s, e) =>
                 {
-                    if (e.ID == data.ID || e.ID == AlternateID)
+                    if ((e.ID == data.ID || e.ID == AlternateID) && e.Type == SourceRconPacket.PacketType.ExecCommandOrAuthResponse)
                     {
                         PacketQueue!.TryRemove(data.ID, out EventHandler<SourceRconPacket>? queued);
                         DataReceived -= queued;
@@ -533,15 +545,19 @@ namespace RCONPlugin
                 DataReceived += handler;
 
                 await SendPacket(data);
-                return await tcs.Task;
+                return await tcs.Task.WaitAsync(TimeSpan.FromSeconds(10), startupToken);
             }
             catch (OperationCanceledException)
             {
+                PacketQueue!.TryRemove(data.ID, out EventHandler<SourceRconPacket>? queued);
+                DataReceived -= queued;
                 log.Debug("Source RCON SendMismatchedMessage cancelled");
                 return null;
             }
             catch (Exception e)
             {
+                PacketQueue!.TryRemove(data.ID, out EventHandler<SourceRconPacket>? queued);
+                DataReceived -= queued;
                 log.Error($"Source RCON failed to SendMismatchedMessage: {e.Message}");
                 log.WriteException(e);
                 return null;
@@ -579,7 +595,7 @@ namespace RCONPlugin
 
                 try
                 {
-                    return (await SendMismatchedMessage(loginPacket, -1))!.ID == loginPacket.ID;
+                    return (await SendMismatchedMessage(loginPacket, -1))?.ID == loginPacket.ID;
                 }
                 catch (InvalidOperationException)
                 {

@@ -1,5 +1,6 @@
 // Stand-in for a Source game server: it serves only the RCON port, on 127.0.0.1, with its own reading and
-// writing of the wire format. An auth packet is answered with the request's ID, or -1 for a wrong password;
+// writing of the wire format. An auth packet is answered, as Source servers do, with an empty response and then
+// the auth response with the request's ID, or -1 for a wrong password;
 // a command gets a response with its ID: "echo TEXT" answers TEXT, any other answers Unknown command "NAME".
 using System;
 using System.Collections.Concurrent;
@@ -81,6 +82,7 @@ namespace Stubs
 
                     if (type == 3)
                     {
+                        Write(writer, id, 0, "");
                         Write(writer, body == password ? id : -1, 2, "");
                     }
                     else if (type == 2)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using ModuleShared;
@@ -69,6 +70,19 @@ namespace RCONPlugin.Tests
         }
 
         [Fact]
+        public async Task UnansweredLoginIsRetried()
+        {
+            TcpListener silent = new(IPAddress.Loopback, 0);
+            silent.Start();
+
+            await client.Connect(IPAddress.Loopback, ((IPEndPoint)silent.LocalEndpoint).Port, "secret", default).WaitAsync(TimeSpan.FromSeconds(60));
+
+            Assert.False(client.StartupCheck);
+            Assert.Contains("Warning: Source RCON failed to login. Reconnecting...", log.Lines);
+            silent.Stop();
+        }
+
+        [Fact]
         public async Task EachAwaitedCommandGetsItsOwnReply()
         {
             await Connect();
@@ -100,7 +114,9 @@ namespace RCONPlugin.Tests
         {
             bool disconnected = false;
             client.RConDisconnected += (s, e) => disconnected = true;
+            client.Disconnect();
             await Connect();
+            Assert.True(client.StartupCheck);
 
             client.Disconnect();
 
@@ -116,11 +132,13 @@ namespace RCONPlugin.Tests
             bool disconnected = false;
             client.RConDisconnected += (s, e) => disconnected = true;
             await Connect();
+            Task<SourceRconPacket?> unanswered = client.SendMessage(new SourceRconPacket(SourceRconPacket.PacketType.Response, "no reply"));
 
             server.Stop();
             server = new SourceRconServer("secret");
             server.Start(port);
 
+            Assert.Null(await unanswered.WaitAsync(TimeSpan.FromSeconds(10)));
             await WaitUntil(() => disconnected);
             await WaitUntil(() => client.StartupCheck);
             SourceRconPacket? reply = await client.SendMessage(new SourceRconPacket(SourceRconPacket.PacketType.ExecCommandOrAuthResponse, "echo again"));
@@ -147,6 +165,9 @@ namespace RCONPlugin.Tests
 
             Assert.False(client.Connected);
             Assert.Contains(log.Lines, line => line.StartsWith("Error: Source RCON failed to connect: Password cannot be null or empty"));
+
+            await Connect();
+            Assert.True(client.StartupCheck);
         }
 
         [Fact]
@@ -158,6 +179,13 @@ namespace RCONPlugin.Tests
 
             Assert.False(client.Connected);
             Assert.Contains("Debug: Source RCON connection cancelled", log.Lines);
+
+            Task pending = Connect();
+            await Task.Delay(1000);
+            client.Disconnect();
+            await pending;
+            Assert.False(client.StartupCheck);
+            Assert.False(client.Connected);
         }
 
         private class RecordingLogger : ILogger
