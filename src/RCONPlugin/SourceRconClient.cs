@@ -320,9 +320,9 @@ namespace RCONPlugin
                             return;
                         }
 
-                        DataReceived.InvokeSafe(this, (SourceRconPacket)srconPacket);
+                        DataReceived.InvokeSafe(this, srconPacket);
 
-                        RConDataReceived.InvokeSafe(this, (IRconPacket)srconPacket);
+                        RConDataReceived.InvokeSafe(this, srconPacket);
 
                         if (srconPacket.Type == SourceRconPacket.PacketType.Response && !Disconnecting)
                         {
