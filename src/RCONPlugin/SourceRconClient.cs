@@ -206,7 +206,7 @@ namespace RCONPlugin
             {
                 log.Info("Source RCON reconnecting...");
 
-                if (!Disconnecting && !startupToken!.IsCancellationRequested && !internalToken.IsCancellationRequested)
+                if (!Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested)
                 {
                     Disconnect();
                     await Connect(Host, Port, Password, CancellationToken.None);
@@ -299,7 +299,7 @@ namespace RCONPlugin
                         if (!SourceRconPacket.TryParse(data, out SourceRconPacket? srconPacket))
                         {
                             log.Error("Source RCON unable to parse packet. Reconnecting...");
-                            if (!Disconnecting && !startupToken!.IsCancellationRequested &&
+                            if (!Disconnecting && !startupToken.IsCancellationRequested &&
                                 !internalToken.IsCancellationRequested)
                             {
                                 Reconnect();
@@ -311,7 +311,7 @@ namespace RCONPlugin
                         if (srconPacket == null)
                         {
                             log.Error("Source RCON packet is null. Reconnecting... (How did this even happen?)");
-                            if (!Disconnecting && !startupToken!.IsCancellationRequested &&
+                            if (!Disconnecting && !startupToken.IsCancellationRequested &&
                                 !internalToken.IsCancellationRequested)
                             {
                                 Reconnect();
